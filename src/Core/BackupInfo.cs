@@ -92,8 +92,8 @@ namespace VELNENEX.ProfileBackup.Core
 
     public sealed class FoundBackup
     {
-        public string     Folder;
-        public BackupInfo Info;
+        public string     Folder { get; set; }
+        public BackupInfo Info { get; set; }
 
         /// <summary>
         /// Shows the machine, then the client name only when one is set, then the creation time.

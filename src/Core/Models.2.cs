@@ -13,7 +13,8 @@ public enum BackupMode
     /// <summary>כל הפרופיל</summary>
     Full,
     /// <summary>בחירה חופשית</summary>
-    Custom
+    Custom,
+    Files
 }
 
 /// <summary>

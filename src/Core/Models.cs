@@ -15,8 +15,6 @@ using System.Security.Cryptography;
 
 namespace VELNENEX.ProfileBackup.Core;
 
-public enum BackupMode { Quick, Full, Custom }
-
 /// <summary>What the user asked for.</summary>
 public sealed class BackupOptions
 {
@@ -398,9 +396,9 @@ public static class Catalog
 public sealed class Destination
 {
     public DestKind Kind;
-    public string Path;          // e.g. "D:\" or a backup folder
+    public string Path { get; set; }          // e.g. "D:\" or a backup folder
     public string Label;         // volume label
-    public string FileSystem;
+    public string FileSystem { get; set; }
     public long Total, Free;
     public string Provider;      // cloud sync provider, e.g. OneDrive
 
