@@ -74,7 +74,7 @@ namespace VELNENEX.ProfileBackup.Core
                             // drive letter as the first folder, e.g. D:\Data\a.txt becomes
                             // <saved-files folder>\D\Data\a.txt.
                             var keep = Path.Combine(backupOfReplaced,
-                                (Path.GetPathRoot(target) ?? "").Replace(":", "").Trim('\\'),
+                                (Path.GetPathRoot(target) ?? "").Replace(":", "").Trim('\\', '/'),
                                 target.Substring(Path.GetPathRoot(target).Length));
                             Directory.CreateDirectory(Native.Long(Path.GetDirectoryName(keep)));
                             File.Copy(Native.Long(target), Native.Long(keep), true);
