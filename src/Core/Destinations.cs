@@ -57,7 +57,13 @@ public static class Destinations
     {
         var dest = new Destination { Path = path, Kind = DestKind.Folder };
         DriveInfo drive = null;
-        try { drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(path))); } catch { }
+        try
+        {
+            drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(path)));
+            dest.Label = drive.VolumeLabel;
+            dest.FileSystem = drive.DriveFormat;
+        }
+        catch { }
 
         var oneDrive = new[] { "OneDrive", "OneDriveCommercial" }.Select(Environment.GetEnvironmentVariable);
         if (path.StartsWith(@"\\") || drive?.DriveType == DriveType.Network)
@@ -67,13 +73,6 @@ public static class Destinations
             dest.Kind = DestKind.Cloud;
             dest.Provider = "OneDrive";
         }
-
-        try
-        {
-            dest.Label = drive.VolumeLabel;
-            dest.FileSystem = drive.DriveFormat;
-        }
-        catch { }
         if (TryFree(path, out var free, out var total)) { dest.Free = free; dest.Total = total; }
         return dest;
     }

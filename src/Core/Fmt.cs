@@ -16,7 +16,7 @@ public static class Fmt
     {
         double v = bytes;
         int u = 0;
-        while (Math.Abs(v) >= 1024 && u < Units.Length - 1) { v /= 1024; u++; }
+        while (v >= 1024 && u < Units.Length - 1) { v /= 1024; u++; }
         return v.ToString(u == 0 ? "0" : "0.#", CultureInfo.InvariantCulture) + " " + Units[u];
     }
 
@@ -25,7 +25,7 @@ public static class Fmt
     public static string Duration(TimeSpan t) =>
         t.TotalHours >= 1 ? $"{(int)t.TotalHours}:{t.Minutes:00} שעות"
         : t.TotalMinutes >= 1 ? $"{(int)t.TotalMinutes} דקות"
-        : $"{Math.Max(0, t.Seconds)} שניות";
+        : $"{t.Seconds} שניות";
 
     public static string Speed(double bytesPerSecond) => Size((long)bytesPerSecond) + " לשנייה";
 

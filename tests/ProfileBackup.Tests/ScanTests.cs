@@ -70,4 +70,24 @@ public class ScanTests
         var fat = Destinations.Validate(dest, plan, 1, "FAT32", false);
         Assert.Contains(ErrorKinds.Describe(223), Assert.Single(fat.Errors));
     }
+
+    [Fact]
+    public void Destinations_lists_the_ready_drives_and_tells_what_a_picked_folder_is()
+    {
+        using var t = new Tree();
+        var list = Destinations.Detect(new[] { t.Root });
+
+        Assert.Contains(list, d => d.Kind == DestKind.Internal && d.Total > 0 && d.Free > 0);
+        var picked = list.Last();
+        Assert.Equal((DestKind.Folder, t.Root), (picked.Kind, picked.Path));
+        Assert.True(picked.Total > 0);
+
+        Environment.SetEnvironmentVariable("OneDrive", t.Dir("OneDrive"));
+        try
+        {
+            var cloud = Destinations.ForFolder(t.At("OneDrive/Backups"));
+            Assert.Equal((DestKind.Cloud, "OneDrive"), (cloud.Kind, cloud.Provider));
+        }
+        finally { Environment.SetEnvironmentVariable("OneDrive", null); }
+    }
 }
