@@ -59,9 +59,11 @@ public static class Destinations
         DriveInfo drive = null;
         try
         {
-            drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(path)));
+            drive = new DriveInfo(Root(path));
             dest.Label = drive.VolumeLabel;
             dest.FileSystem = drive.DriveFormat;
+            dest.Total = drive.TotalSize;
+            dest.Free = drive.AvailableFreeSpace;
         }
         catch { }
 
@@ -73,7 +75,6 @@ public static class Destinations
             dest.Kind = DestKind.Cloud;
             dest.Provider = "OneDrive";
         }
-        if (TryFree(path, out var free, out var total)) { dest.Free = free; dest.Total = total; }
         return dest;
     }
 
@@ -110,9 +111,11 @@ public static class Destinations
 
     static bool SameDrive(string a, string b)
     {
-        try { return string.Equals(Path.GetPathRoot(Path.GetFullPath(a)), Path.GetPathRoot(Path.GetFullPath(b)), StringComparison.OrdinalIgnoreCase); }
+        try { return string.Equals(Root(a), Root(b), StringComparison.OrdinalIgnoreCase); }
         catch { return false; }
     }
+
+    static string Root(string path) => Path.GetPathRoot(Path.GetFullPath(path));
 
     /// <summary>The free and total bytes of the drive that holds root; false when it can't be read.</summary>
     public static bool TryFree(string root, out long free, out long total)
@@ -120,7 +123,7 @@ public static class Destinations
         free = total = 0;
         try
         {
-            var d = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(root)));
+            var d = new DriveInfo(Root(root));
             if (!d.IsReady) return false;
             free = d.AvailableFreeSpace;
             total = d.TotalSize;

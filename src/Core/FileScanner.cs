@@ -51,6 +51,7 @@ public static class FileScanner
             foreach (var e in entries)
             {
                 var full = Path.Combine(dir, e.Name);
+                var sub = Path.Combine(rel, e.Name);
                 if (IsLink(e))
                 {
                     job.SkippedLinks.Add(full);
@@ -58,14 +59,14 @@ public static class FileScanner
                 else if (e is DirectoryInfo)
                 {
                     if (!job.Recurse || job.ExcludeDirs.Any(x => IsInside(full, x))) continue;
-                    job.RelDirs.Add(Path.Combine(rel, e.Name));
-                    pending.Push(Path.Combine(rel, e.Name));
+                    job.RelDirs.Add(sub);
+                    pending.Push(sub);
                 }
                 else if ((include.Count == 0 || include.Any(r => r.IsMatch(e.Name))) && !exclude.Any(r => r.IsMatch(e.Name)))
                 {
                     job.Files.Add(new ManifestEntry
                     {
-                        Rel = Path.Combine(rel, e.Name),
+                        Rel = sub,
                         Size = ((FileInfo)e).Length,
                         WriteTicks = e.LastWriteTimeUtc.Ticks,
                         Attributes = (int)e.Attributes,
