@@ -1015,6 +1015,15 @@ public partial class MainWindow : Window
         {
             return;
         }
+        catch (Exception ex)
+        {
+            // Any other failure hides the busy bar and says why; the restore button stays disabled.
+            if (cts.IsCancellationRequested) return;
+            RestoreBusy.Visibility = Visibility.Collapsed;
+            RestoreEstimate.Text = "לא ניתן לבדוק את הגיבוי";
+            RestoreEstimateSub.Text = ex.Message;
+            return;
+        }
         // A newer analysis owns the busy bar and labels, so this one leaves them alone.
         if (cts.IsCancellationRequested) return;
 
@@ -1135,7 +1144,21 @@ public partial class MainWindow : Window
         var policy = Policy;
         var folder = _selBackup.Folder;
         // Progress uses the same Volatile.Write and 250 ms timer pattern as the backup run.
-        var r = await Task.Run(() => RestoreEngine.Run(folder, cats, policy, p => Volatile.Write(ref last, p), _runCts.Token, null));
+        RestoreResult r;
+        try
+        {
+            r = await Task.Run(() => RestoreEngine.Run(folder, cats, policy, p => Volatile.Write(ref last, p), _runCts.Token, null));
+        }
+        catch (Exception ex)
+        {
+            // A run that throws leaves the progress page and says why, so the restore can be tried again.
+            timer.Stop();
+            _running = false;
+            Tabs.IsEnabled = true;
+            ShowPage(RestorePage);
+            Ask(ex.Message, MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
 
         timer.Stop();
         _running = false;

@@ -240,10 +240,6 @@ namespace VELNENEX.ProfileBackup.Core
                 KillRobocopy();
             }
 
-            // A cancel still lets Verify run. Verify's hash step throws OperationCanceledException
-            // if it reaches a file to hash, and that exception propagates out of Run.
-            var stopped = ct.IsCancellationRequested;
-
             // Without the destination, nothing is exported or verified; a FatalReason set in the
             // loop then makes Decide report Failed.
             if (Native.DirExists(_folder))
@@ -254,6 +250,8 @@ namespace VELNENEX.ProfileBackup.Core
                 Verify(r, ct);
             }
 
+            // A cancel still lets Verify run, by size alone from then on, and the run ends Stopped.
+            var stopped = ct.IsCancellationRequested;
             r.Finished = DateTime.Now;
             Decide(r, stopped);
 
@@ -472,11 +470,10 @@ namespace VELNENEX.ProfileBackup.Core
                 }
 
                 // Optional hash compare for the files that matter — catches silent corruption.
-                if (x.File.State == FileState.Verified && _o.Sha256 && srcHere
+                // This is the only place verification reacts to cancellation: it hashes no more.
+                if (x.File.State == FileState.Verified && _o.Sha256 && srcHere && !ct.IsCancellationRequested
                     && !(x.File.IsCloudOnly && !_o.DownloadCloudFiles) && x.File.Note == null)
                 {
-                    // This is the only place verification reacts to cancellation, and it throws.
-                    ct.ThrowIfCancellationRequested();
                     if (!SameHash(src, dst))
                     {
                         x.File.State = FileState.SizeMismatch;

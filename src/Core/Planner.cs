@@ -118,12 +118,12 @@ namespace VELNENEX.ProfileBackup.Core
                     // 2: at i=2, k=0 the earlier one wins and job 2 is dropped; at i=0, k=2 the
                     // k<i test fails, so job 0 is kept. When the source is strictly inside the
                     // parent, the child is kept only if the parent is a remainder and the child is
-                    // a remainder that does not copy everything.
+                    // a specific job that copies only its own files back.
                     if (Same(p.Source, j.Source))
                         // Duplicates: prefer a plain everything-job over a remainder, else the earlier one.
                         drop = !j.CopiesEverything || (j.IsRemainder && !p.IsRemainder) || (j.IsRemainder == p.IsRemainder && k < i);
                     else
-                        drop = !p.IsRemainder || j.CopiesEverything || !j.IsRemainder;   // child covered by parent
+                        drop = !p.IsRemainder || j.CopiesEverything || j.IsRemainder;   // child covered by parent
                 }
 
                 if (!drop) output.Add(j);

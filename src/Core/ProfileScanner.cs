@@ -103,7 +103,8 @@ namespace VELNENEX.ProfileBackup.Core
 
         private static void ReadUserRegistry(UserProfile p)
         {
-            // Any exception while opening, copying or reading the hive falls back to Defaults.
+            // Any exception while opening, copying or reading the hive falls back to Defaults, in
+            // place of the OneDrive accounts read so far.
             try
             {
                 using (var live = Microsoft.Win32.Registry.Users.OpenSubKey(p.Sid))
@@ -128,7 +129,7 @@ namespace VELNENEX.ProfileBackup.Core
                     finally { try { Directory.Delete(tmp, true); } catch { } }
                 }
             }
-            catch { Defaults(p); }
+            catch { p.OneDrive.Clear(); Defaults(p); }
         }
 
         private static void ReadFrom(Microsoft.Win32.RegistryKey root, UserProfile p)

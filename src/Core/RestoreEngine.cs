@@ -32,8 +32,9 @@ namespace VELNENEX.ProfileBackup.Core
             // Flattens to (category, file) pairs so the progress text and font handling know which
             // category each file came from.
             var files = cats.SelectMany(c => c.Files.Select(f => (cat: c, f))).ToList();
-            // Identical files are left out of the byte total, since nothing is copied for them.
-            long total = files.Where(x => x.f.Action != RestoreAction.Identical).Sum(x => x.f.Size);
+            // Identical files, and conflicts that Skip leaves, are left out of the byte total, since
+            // nothing is copied for them.
+            long total = files.Where(x => x.f.Action != RestoreAction.Identical && !(x.f.Action == RestoreAction.Conflict && policy == ConflictPolicy.Skip)).Sum(x => x.f.Size);
             long done = 0;
             var sw = Stopwatch.StartNew();
             int n = 0;
@@ -75,7 +76,7 @@ namespace VELNENEX.ProfileBackup.Core
                             // <saved-files folder>\D\Data\a.txt.
                             var keep = Path.Combine(backupOfReplaced,
                                 (Path.GetPathRoot(target) ?? "").Replace(":", "").Trim('\\', '/'),
-                                target.Substring(Path.GetPathRoot(target).Length));
+                                target.Substring(Path.GetPathRoot(target).Length).TrimStart('\\', '/'));
                             Directory.CreateDirectory(Native.Long(Path.GetDirectoryName(keep)));
                             File.Copy(Native.Long(target), Native.Long(keep), true);
                             // Set only once a replaced file has actually been saved, so the report

@@ -61,12 +61,15 @@ public class PlannerTests
     }
 
     [Fact]
-    public void Identical_jobs_collapse_and_found_PST_files_make_one_job_a_folder()
+    public void Overlapping_jobs_collapse_and_found_PST_files_make_one_job_a_folder()
     {
         var a = Catalog.Job(null, "A", "/data/x", "x");
         var same = Catalog.Job(null, "B", "/DATA/X", "y");
         var inside = Catalog.Job(null, "C", "/data/x/y", "y", recurse: false, "*.txt");
         Assert.Equal(new[] { a }, Planner.RemoveOverlaps(new List<CopyJob> { a, same, inside }));
+        // Inside a remainder, a job that copies something specific keeps its own job.
+        a.IsRemainder = true;
+        Assert.Equal(new[] { a, inside }, Planner.RemoveOverlaps(new List<CopyJob> { a, inside }));
 
         var mail = Path.Combine(Path.GetTempPath(), "Mail");
         var found = new[] { Path.Combine(mail, "a.pst"), Path.Combine(mail, "b.pst"), Path.Combine(Path.GetTempPath(), "Old", "c.pst") };

@@ -153,5 +153,16 @@ public class RestoreTests : IDisposable
         var saved = Directory.GetFiles(replace.BackupOfReplaced, "conflict.txt", SearchOption.AllDirectories);
         Assert.Equal("already here", File.ReadAllText(Assert.Single(saved)));
         Assert.StartsWith(_t.At("saved"), replace.BackupOfReplaced);
+
+        // A target whose path starts with a share's double separator keeps its old file under the
+        // saved-files folder too.
+        File.WriteAllText(conflict, "changed again");
+        var cats = RestorePlanner.Categories(backup, "dana").Where(c => c.Id == "Desktop").ToList();
+        RestorePlanner.Analyze(backup, cats, CancellationToken.None);
+        foreach (var f in cats[0].Files) f.Target = Path.DirectorySeparatorChar + f.Target;
+        var share = RestoreEngine.Run(backup, cats, ConflictPolicy.Replace, null, CancellationToken.None, _t.At("saved-share"));
+        Assert.Equal((1, 0), (share.Replaced, share.Failed));
+        saved = Directory.GetFiles(_t.At("saved-share"), "conflict.txt", SearchOption.AllDirectories);
+        Assert.Equal("changed again", File.ReadAllText(Assert.Single(saved)));
     }
 }
