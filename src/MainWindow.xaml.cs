@@ -1151,7 +1151,8 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            // A run that throws leaves the progress page and says why, so the restore can be tried again.
+            // A run that throws leaves the progress page and says why, so the restore can be tried
+            // again.
             timer.Stop();
             _running = false;
             Tabs.IsEnabled = true;
