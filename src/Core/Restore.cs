@@ -3,7 +3,6 @@
  * maps, each file with its planned action and outcome, and a result that counts each outcome and
  * lists problem files.
  */
-using System;
 using System.Collections.Generic;
 
 namespace VELNENEX.ProfileBackup.Core {
