@@ -141,7 +141,7 @@ namespace VELNENEX.ProfileBackup.Core
                             FilesDone   = doneFiles + jobFiles,
                             FilesTotal  = totalFiles,
                             Speed       = speed,
-                            Eta         = speed > 1024 ? TimeSpan.FromSeconds((totalBytes - b) / speed) : (TimeSpan?)null,
+                            Eta         = speed > 1024 ? TimeSpan.FromSeconds((totalBytes - b) / speed) : null,
                             CurrentFile   = curFile == null ? null : Path.GetFileName(curFile),
                             CurrentFolder = curFile == null ? job.Source : Path.GetDirectoryName(curFile),
                         });
@@ -432,8 +432,8 @@ namespace VELNENEX.ProfileBackup.Core
                 var src = Path.Combine(x.Job.Source, x.File.Rel);
                 var dst = Path.Combine(_folder, x.Job.DestRel, x.File.Rel);
 
-                long dstLen, dstTicks, srcLen, srcTicks; int dstAttr;
-                bool dstHere = Native.TryStat(dst, out dstLen, out dstTicks, out dstAttr);
+                long dstLen, srcLen, srcTicks;
+                bool dstHere = Native.TryStat(dst, out dstLen, out _, out _);
                 bool srcHere = Native.TryStat(src, out srcLen, out srcTicks, out _);
 
                 // States follow in this order: absent destination, size differs from a live

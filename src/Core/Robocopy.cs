@@ -60,18 +60,14 @@ public static class Robocopy
 
         sb.Append(" /UNILOG:").Append(Q(logFile));
 
-        // This is materialized once because its count is checked twice: once to write /XF, and
-        // once to decide whether cloudSb needs its own /XF.
-        var excludeFiles = job.ExcludeFiles.ToList();
-
         // Combined excluded directories: /XD exclusions + skipped .lnk/.url sub-buckets
         var allXd = job.ExcludeDirs.Concat(job.SkippedLinks ?? new List<string>()).ToList();
 
-        var skippedLink = (job.SkippedLinks ?? new List<string>()).ToList();
+        var skippedLink = job.SkippedLinks ?? new List<string>();
 
         // /XF by pattern: ExcludeFiles
-        if (excludeFiles.Count > 0)
-            sb.Append(" /XF ").Append(string.Join(" ", excludeFiles.Select(Q)));
+        if (job.ExcludeFiles.Count > 0)
+            sb.Append(" /XF ").Append(string.Join(" ", job.ExcludeFiles.Select(Q)));
 
         var cloud = new List<string>();
         if (!o.DownloadCloudFiles && job.Files != null)
@@ -87,7 +83,7 @@ public static class Robocopy
         {
             // Any /XF patterns already written are the last text in sb, so these paths just extend
             // that same list. Only when there are none does the list need its own switch.
-            if (excludeFiles.Count == 0)
+            if (job.ExcludeFiles.Count == 0)
                 cloudSb.Append(" /XF");
             foreach (var p in cloud.Concat(skippedLink))
                 cloudSb.Append(' ').Append(Q(p));
@@ -131,10 +127,10 @@ public static class Robocopy
     /// </summary>
     public static string Describe(int code) => code < 0 ? "Robocopy לא רץ" : Interpret(code) switch
     {
-        _ when (Interpret(code) & Exit.Fatal) != 0 => "שגיאה חמורה — ההעתקה לא בוצעה (יעד או מקור לא זמינים)",
-        _ when (Interpret(code) & Exit.Failed) != 0 => "חלק מהקבצים לא הועתקו",
-        _ when (Interpret(code) & Exit.Mismatch) != 0 => "נמצאו אי-התאמות",
-        _ when (Interpret(code) & Exit.Copied) != 0 => "הועתקו קבצים",
+        var e when (e & Exit.Fatal) != 0 => "שגיאה חמורה — ההעתקה לא בוצעה (יעד או מקור לא זמינים)",
+        var e when (e & Exit.Failed) != 0 => "חלק מהקבצים לא הועתקו",
+        var e when (e & Exit.Mismatch) != 0 => "נמצאו אי-התאמות",
+        var e when (e & Exit.Copied) != 0 => "הועתקו קבצים",
         _ => "אין שינויים — הכל כבר קיים ביעד"
     };
 }
