@@ -633,7 +633,7 @@ public partial class MainWindow : Window
 
         // A fresh run gets a new folder under VELNENEX_Backups, named by BackupStore.FolderName
         // from the client name and the current time.
-        var folder = continueFolder ?? Path.Combine(_dest.Path, "VELNENEX_Backups", BackupStore.FolderName(o.ClientName, DateTime.Now));
+        var folder = continueFolder ?? Path.Combine(_dest.Path, BackupStore.RootName, BackupStore.FolderName(o.ClientName, DateTime.Now));
         // Uses the same filter as the estimate: no missing sources, and cloud-only files only when
         // downloading is on.
         var total = _plan.Where(j => !j.SourceMissing).SelectMany(j => j.Files)

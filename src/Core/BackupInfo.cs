@@ -18,7 +18,7 @@ namespace VELNENEX.ProfileBackup.Core
     public sealed class BackupInfo
     {
         public string Tool        = "VELNENEX User Profile Backup";
-        public string Version     = "1.0.0";
+        public string Version     = AppInfo.Version;
         public string ComputerName= Environment.MachineName;
         public string ClientName  = "";
         public string Windows     = AppInfo.WindowsVersion;

@@ -178,7 +178,7 @@ namespace VELNENEX.ProfileBackup.Core
                 {
                     root + @"\Windows",  root + @"\Program Files",  root + @"\Program Files (x86)",
                     root + @"\ProgramData",  root + @"\$Recycle.Bin",  root + @"\System Volume Information",
-                    root + @"\Recovery",  root + @"\$WinREAgent",  root + @"\Users",  root + @"\VELNENEX_Backups"
+                    root + @"\Recovery",  root + @"\$WinREAgent",  root + @"\Users",  root + @"\" + BackupStore.RootName
                 };
                 if (!string.IsNullOrEmpty(profilesDir)) exclude.Add(profilesDir);
                 // The backup destination is excluded, so output from earlier runs is not picked up

@@ -98,7 +98,7 @@ namespace VELNENEX.ProfileBackup.Core {
 
       sb.Append("<header><div class=\"logo\"><img src=\"").Append(LogoDataUri())
         .Append("\" alt=\"VELNENEX\"></div><div><h1>דוח גיבוי פרופיל משתמש</h1><small>VELNENEX User Profile Backup ")
-        .Append(E("1.0.0")).Append("</small></div></header><div class=\"wrap\">");
+        .Append(E(AppInfo.Version)).Append("</small></div></header><div class=\"wrap\">");
 
       sb.Append("<div class=\"card\"><div class=\"status\"><div class=\"dot\" style=\"background:").Append(color)
         .Append("\"></div><div><h2>").Append(E(r.Headline)).Append("</h2><div class=\"muted\">").Append(E(r.Explanation))
@@ -260,7 +260,7 @@ namespace VELNENEX.ProfileBackup.Core {
     /// </summary>
     static void WriteErrors(BackupResult r) {
       using (var w = new StreamWriter(Native.Long(r.ErrorsLog), false, Utf8Bom)) {
-        w.WriteLine(string.Format("VELNENEX User Profile Backup {0} — {1:yyyy-MM-dd HH:mm:ss}", "1.0.0", r.Started));
+        w.WriteLine(string.Format("VELNENEX User Profile Backup {0} — {1:yyyy-MM-dd HH:mm:ss}", AppInfo.Version, r.Started));
         w.WriteLine(string.Format("Status: {0} — {1}", r.Status, r.Headline));
         if (r.FatalReason != null) w.WriteLine("Fatal: " + r.FatalReason);
         // Robocopy exit codes of 8 and above signal failure. Negative codes are listed too, except

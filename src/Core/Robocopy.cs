@@ -71,7 +71,7 @@ public static class Robocopy
 
         var cloud = new List<string>();
         if (!o.DownloadCloudFiles && job.Files != null)
-            cloud = job.Files.Where(f => f.IsCloudOnly && (f.Attributes & 0x1000) == 0) // FILE_ATTRIBUTE_OFFLINE כבר מכוסה ב-/XA:O
+            cloud = job.Files.Where(f => f.IsCloudOnly && (f.Attributes & (int)FileAttributes.Offline) == 0) // FILE_ATTRIBUTE_OFFLINE כבר מכוסה ב-/XA:O
                              .Select(f => Path.Combine(job.Source, f.Rel)).ToList();
 
         // Build the list here and add it later once we know whether we'll fit.
