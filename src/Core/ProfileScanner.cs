@@ -111,7 +111,7 @@ namespace VELNENEX.ProfileBackup.Core
                 {
                     if (live != null) { ReadFrom(live, p); return; }
 
-                    string hive = System.IO.Path.Combine(p.Path, "NTUSER.DAT");
+                    string hive = Path.Combine(p.Path, "NTUSER.DAT");
                     if (!File.Exists(hive)) { Defaults(p); return; }
 
                     // The hive is copied into a temp folder with a unique name and the copy is
@@ -145,7 +145,7 @@ namespace VELNENEX.ProfileBackup.Core
                     // subfolder under the profile.
                     var raw = usf?.GetValue(value, null, Microsoft.Win32.RegistryValueOptions.DoNotExpandEnvironmentNames) as string
                            ?? sf?.GetValue(value) as string;
-                    p.Folders[name] = Resolve(raw, p.Path) ?? System.IO.Path.Combine(p.Path, folder);
+                    p.Folders[name] = Resolve(raw, p.Path) ?? Path.Combine(p.Path, folder);
                 }
             }
             using (var acc = root.OpenSubKey(@"Software\Microsoft\OneDrive\Accounts"))
@@ -176,12 +176,12 @@ namespace VELNENEX.ProfileBackup.Core
         private static void Defaults(UserProfile p)
         {
             foreach (var (name, _, folder) in KnownFolders)
-                p.Folders[name] = System.IO.Path.Combine(p.Path, folder);
+                p.Folders[name] = Path.Combine(p.Path, folder);
             // Subfolders named exactly OneDrive, or starting with "OneDrive - ", are taken as sync
             // roots. For example, "OneDrive - Sales" gives a business account named Sales.
             foreach (var d in FileScanner.SubDirs(p.Path))
             {
-                string n = System.IO.Path.GetFileName(d);
+                string n = Path.GetFileName(d);
                 if (n.Equals("OneDrive", StringComparison.OrdinalIgnoreCase))
                     p.OneDrive.Add(new OneDriveAccount { Folder = d, Name = "Personal" });
                 else if (n.StartsWith("OneDrive - ", StringComparison.OrdinalIgnoreCase))
@@ -191,7 +191,7 @@ namespace VELNENEX.ProfileBackup.Core
 
         private static string OneDriveNameFromFolder(string folder)
         {
-            string n = System.IO.Path.GetFileName(folder.TrimEnd('\\'));
+            string n = Path.GetFileName(folder.TrimEnd('\\'));
             // Substring(11) removes the 11-character "OneDrive - " prefix; a folder without that
             // prefix keeps its full name.
             return n.StartsWith("OneDrive - ", StringComparison.OrdinalIgnoreCase) ? n.Substring(11) : n;
