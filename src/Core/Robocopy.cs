@@ -60,7 +60,7 @@ public static class Robocopy
 
         sb.Append(" /UNILOG:").Append(Q(logFile));
 
-        // Combined excluded directories: /XD exclusions + skipped .lnk/.url sub-buckets
+        // Combined excluded directories: /XD exclusions + the junctions and links the scan skipped
         var allXd = job.ExcludeDirs.Concat(job.SkippedLinks ?? new List<string>()).ToList();
 
         var skippedLink = job.SkippedLinks ?? new List<string>();
