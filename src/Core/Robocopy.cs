@@ -60,10 +60,10 @@ public static class Robocopy
 
         sb.Append(" /UNILOG:").Append(Q(logFile));
 
-        // Combined excluded directories: /XD exclusions + the junctions and links the scan skipped
-        var allXd = job.ExcludeDirs.Concat(job.SkippedLinks ?? new List<string>()).ToList();
-
         var skippedLink = job.SkippedLinks ?? new List<string>();
+
+        // Combined excluded directories: /XD exclusions + the junctions and links the scan skipped
+        var allXd = job.ExcludeDirs.Concat(skippedLink).ToList();
 
         // /XF by pattern: ExcludeFiles
         if (job.ExcludeFiles.Count > 0)
